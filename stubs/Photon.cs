@@ -32,7 +32,7 @@ namespace ExitGames.Client.Photon
 
 namespace Photon.Realtime
 {
-    public enum ReceiverGroup { Others, All, MasterClient }
+    public enum ReceiverGroup { Others, MasterClient }
 
     public class RaiseEventOptions
     {
