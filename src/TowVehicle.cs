@@ -212,13 +212,13 @@ namespace RepoTowTuner
         {
             return TowCartHitch.Ensure(c).EyePosition;
         }
-        public void ReceiveState(int speed, bool boost, int cartId, Vector3 anchor, Vector3 rear, float length, int holder)
+        public void ReceiveState(int speed, bool boost, int cartId, Vector3 cartAnchor, Vector3 rearAnchor, float length, int holder)
         {
             SpeedLimit = speed; BoostEnabled = boost;
             // A different cart id drops the cached cart and joint, so ResolveCart looks it up
             // again.
             if (CartViewId != cartId) { ReleaseJoint(); cart = null; cartBody = null; cartItem = null; }
-            CartViewId = cartId; CartAnchor = anchor; RearAnchor = rear; RopeLength = length;
+            CartViewId = cartId; CartAnchor = cartAnchor; RearAnchor = rearAnchor; RopeLength = length;
             // The hook timer restarts only when the holder changes, so repeated broadcasts do not
             // extend it.
             if (HookActor != holder) hookDeadline = Time.unscaledTime + 25f;
