@@ -77,7 +77,7 @@ namespace RepoTowTuner
         {
             if (!player || !player.localCamera) return false;
             Transform cam = player.localCamera.GetOverrideTransform(); Vector3 relative = point - cam.position; float along = Vector3.Dot(relative, cam.forward);
-            if (along < 0f || along > 3f || (relative - cam.forward * along).magnitude > radius) return false;
+            if (along < 0f || along > TowRules.Reach || (relative - cam.forward * along).magnitude > radius) return false;
             return !Physics.RaycastAll(cam.position, relative.normalized, Mathf.Max(0f, relative.magnitude - 0.06f), ~0, QueryTriggerInteraction.Ignore)
                 .Any(h => h.rigidbody != vehicle.Vehicle.rb && !(cart && h.rigidbody == cart.GetComponent<Rigidbody>()) && !h.transform.IsChildOf(player.transform) && !h.collider.GetComponentInParent<PlayerTumble>() && h.collider.gameObject.layer != LayerMask.NameToLayer("Player"));
         }
@@ -108,9 +108,9 @@ namespace RepoTowTuner
                 // A recent target is kept with the wider 0.55 radius for up to 0.4 s, so small aim
                 // jitter does not flicker between carts; otherwise the nearest cart within 0.36 is
                 // chosen.
-                if (!(Target && Time.unscaledTime - targetAt <= 0.4f && vehicle.CanAttach(Target, vehicle.transform.TransformPoint(vehicle.RearAnchor)) && Aimed(player, TowVehicle.Hitch(Target), 0.55f, vehicle, Target)))
-                    Target = Object.FindObjectsOfType<PhysGrabCart>().Where(c => vehicle.CanAttach(c, vehicle.transform.TransformPoint(vehicle.RearAnchor)) && Aimed(player, TowVehicle.Hitch(c), 0.36f, vehicle, c)).OrderBy(c => Vector3.Distance(cam.position, TowVehicle.Hitch(c))).FirstOrDefault();
-                if (Target && Aimed(player, TowVehicle.Hitch(Target), 0.36f, vehicle, Target)) targetAt = Time.unscaledTime;
+                if (!(Target && Time.unscaledTime - targetAt <= TowRules.TargetGrace && vehicle.CanAttach(Target, vehicle.transform.TransformPoint(vehicle.RearAnchor)) && Aimed(player, TowVehicle.Hitch(Target), TowRules.AttachRetainRadius, vehicle, Target)))
+                    Target = Object.FindObjectsOfType<PhysGrabCart>().Where(c => vehicle.CanAttach(c, vehicle.transform.TransformPoint(vehicle.RearAnchor)) && Aimed(player, TowVehicle.Hitch(c), TowRules.AttachRadius, vehicle, c)).OrderBy(c => Vector3.Distance(cam.position, TowVehicle.Hitch(c))).FirstOrDefault();
+                if (Target && Aimed(player, TowVehicle.Hitch(Target), TowRules.AttachRadius, vehicle, Target)) targetAt = Time.unscaledTime;
                 LocalTip = Target ? TowVehicle.Hitch(Target) : CarryTip(player, vehicle);
                 // Releasing grab ends the drag: request 4 connects to the target, request 5 drops
                 // the hook.

@@ -100,12 +100,12 @@ namespace RepoTowTuner
         {
             Log = Logger;
             WheelEnabled = Config.Bind("Controls", "ScrollSpeed", true, "Driver only: scroll up/down to change the speed limit by 5 displayed km/h.");
-            DefaultSpeed = Config.Bind("Vehicle", "DefaultSpeedLimit", 45, new ConfigDescription("Displayed km/h. New scooters start full. The dashboard segments show the limit, the small marker shows current speed.", new AcceptableValueRange<int>(5, 45)));
+            DefaultSpeed = Config.Bind("Vehicle", "DefaultSpeedLimit", TowRules.MaxSpeed, new ConfigDescription("Displayed km/h. New scooters start full. The dashboard segments show the limit, the small marker shows current speed.", new AcceptableValueRange<int>(TowRules.MinSpeed, TowRules.MaxSpeed)));
             DefaultBoost = Config.Bind("Vehicle", "DefaultBoostEnabled", true, "New scooters start with boost ON. Driver uses the physical power button, not a keyboard shortcut.");
             var migration = Config.Bind("Migration", "DashboardDefaults", 0, "Internal one-time migration from the prototype defaults.");
             // Settings below version 2 are overwritten once with 45 and boost on, then the version
             // is stored so later user changes persist.
-            if (migration.Value < 2) { DefaultSpeed.Value = 45; DefaultBoost.Value = true; migration.Value = 2; }
+            if (migration.Value < 2) { DefaultSpeed.Value = TowRules.MaxSpeed; DefaultBoost.Value = true; migration.Value = 2; }
             new Harmony(Id).PatchAll(typeof(TowPlugin).Assembly);
             // The session object is hidden and survives scene loads, so one TowRuntime lasts the
             // whole game.

@@ -82,7 +82,7 @@ public sealed class TowRuntime : MonoBehaviour, IOnEventCallback { private const
         if (kind == EventMessage && data.Length == 3 && data[2] is string text) { Show(text); return; }
         // The payload must be exactly ten items in the order Broadcast writes them. Each value is
         // range-checked before it reaches the vehicle.
-        if (kind == EventVehicle && data.Length == 10 && data[2] is int id && data[3] is int limit && data[4] is bool boost && data[5] is int cartId && data[6] is Vector3 cartAnchor && data[7] is Vector3 rearAnchor && data[8] is float rope && data[9] is int actor && actor >= 0 && TowRules.ValidLimit(limit) && cartId >= 0 && Finite(cartAnchor) && Finite(rearAnchor) && TowRules.ValidDistance(rope, 2.8f)) {
+        if (kind == EventVehicle && data.Length == 10 && data[2] is int id && data[3] is int limit && data[4] is bool boost && data[5] is int cartId && data[6] is Vector3 cartAnchor && data[7] is Vector3 rearAnchor && data[8] is float rope && data[9] is int actor && actor >= 0 && TowRules.ValidLimit(limit) && cartId >= 0 && Finite(cartAnchor) && Finite(rearAnchor) && TowRules.ValidDistance(rope, TowRules.CouplingReach)) {
             var vehicle = Vehicles.FirstOrDefault(v => v && v.View && v.View.ViewID == id); if (vehicle) vehicle.ReceiveState(limit, boost, cartId, cartAnchor, rearAnchor, rope, actor);
         }
     }

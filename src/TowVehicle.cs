@@ -115,13 +115,13 @@ namespace RepoTowTuner
         }
         public bool NearRear(PlayerAvatar player)
         {
-            return player && Vector3.Distance(player.transform.position, transform.TransformPoint(RearAnchor)) <= 3f;
+            return player && Vector3.Distance(player.transform.position, transform.TransformPoint(RearAnchor)) <= TowRules.Reach;
         }
         public string HandleRequest(PlayerAvatar player, int operation, int value, PhysGrabCart requestedCart = null)
         {
             // A player counts as working on the tow within 3 units of the rear anchor, or within 3
             // units of the attached cart's hitch eye.
-            bool working = player && (NearRear(player) || HasCart && cart && Vector3.Distance(player.transform.position, Hitch(cart)) <= 3f);
+            bool working = player && (NearRear(player) || HasCart && cart && Vector3.Distance(player.transform.position, Hitch(cart)) <= TowRules.Reach);
             // Operations: 0 detach, 1 boost, 2 speed limit, 3 take hook, 4 attach, 5 return hook.
             // Replies are shown to the player, so failures return a message instead of throwing.
             if (!Active || !TowRuntime.Host || !player || !TowRules.MayChange(IsSeatedDriver(player), working, operation, operation == 1 && CanUseSwitch(player)))
@@ -170,12 +170,12 @@ namespace RepoTowTuner
             if (Vehicle.rb.velocity.magnitude > 1.5f) return "Stop even om de kar aan te koppelen.";
             var rear = transform.TransformPoint(RearAnchor);
             var candidate = requestedCart;
-            if (!candidate || !CanAttach(candidate, rear) || !TowInteractions.Aimed(player, Hitch(candidate), 0.65f, this, candidate))
+            if (!candidate || !CanAttach(candidate, rear) || !TowInteractions.Aimed(player, Hitch(candidate), TowRules.AttachHostRadius, this, candidate))
                 return "Breng de haak naar het bevestigingsoog op de kar.";
             cart = candidate; cartBody = cart.GetComponent<Rigidbody>(); cartItem = cart.GetComponent<PhysGrabObject>();
-            // Rope length is the current gap clamped to 0.45–2.8; 2.8 also matches the distance
-            // limit in CanAttach, so an accepted cart is never pulled in at once.
-            CartAnchor = cart.transform.InverseTransformPoint(Hitch(cart)); RopeLength = Mathf.Clamp(Vector3.Distance(rear, Hitch(cart)), .45f, 2.8f);
+            // Rope length is the current gap clamped to 0.45–CouplingReach, the same distance limit
+            // as in CanAttach, so an accepted cart is never pulled in at once.
+            CartAnchor = cart.transform.InverseTransformPoint(Hitch(cart)); RopeLength = Mathf.Clamp(Vector3.Distance(rear, Hitch(cart)), .45f, TowRules.CouplingReach);
             // View id 0 means attached but offline; clients resolve the cart from this id.
             CartViewId = TowRuntime.Multiplayer ? cart.GetComponent<PhotonView>().ViewID : 0; EnsureJoint();
             return "Kar aangekoppeld. Rij rustig; de kar kan nog steeds tegen dingen botsen.";
@@ -200,7 +200,7 @@ namespace RepoTowTuner
             var anchor = Hitch(candidate);
             // The eye must be within reach and behind the vehicle: its offset along the vehicle's
             // forward must be at most -0.2.
-            if (!TowRules.ValidDistance(Vector3.Distance(rear, anchor), 2.8f) || Vector3.Dot(anchor - transform.position, transform.forward) > -0.2f) return false;
+            if (!TowRules.ValidDistance(Vector3.Distance(rear, anchor), TowRules.CouplingReach) || Vector3.Dot(anchor - transform.position, transform.forward) > -0.2f) return false;
             var ray = anchor - rear;
             // The path from rear to eye must be clear of anything except the cart, the vehicle and
             // players; triggers are ignored.
@@ -275,7 +275,7 @@ namespace RepoTowTuner
             var v = Vehicle.rb.velocity; var flat = new Vector3(v.x, 0f, v.z);
             // Converts km/h to m/s plus one unit of headroom, halved (÷7.2 = ÷3.6÷2); for example,
             // a limit of 35 gives 36/7.2 = 5 m/s.
-            float max = (SpeedLimit + 1f) / 7.2f;
+            float max = (SpeedLimit + 1f) / TowRules.HudSpeedFactor;
             if (flat.sqrMagnitude <= max * max) return;
             // Only horizontal speed is capped, so vertical velocity for falls and bumps is kept.
             flat = flat.normalized * max; Vehicle.rb.velocity = new Vector3(flat.x, v.y, flat.z);
