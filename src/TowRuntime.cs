@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace RepoTowTuner;
 
-public sealed class TowRuntime : MonoBehaviour, IOnEventCallback { private const byte EventCode = 202, EventVehicle = 1, EventMessage = 2; private const string Protocol = "modder.towtuner/2", VersionKey = "TowTuner.Version", Version = "0.2.1"; private bool registered; private float nextSync, nextScroll; private LevelGenerator generation; private readonly Dictionary<int, float> requests = new(); internal static readonly List<TowVehicle> Vehicles = new();
+public sealed class TowRuntime : MonoBehaviour, IOnEventCallback { private const byte EventCode = 202, EventVehicle = 1, EventMessage = 2; private const string Protocol = "modder.towtuner/2", VersionKey = "TowTuner.Version", Version = TowPlugin.Version; private bool registered; private float nextSync, nextScroll; private LevelGenerator generation; private readonly Dictionary<int, float> requests = new(); internal static readonly List<TowVehicle> Vehicles = new();
     public static TowRuntime Instance { get; private set; }
     public static bool Ready => GameManager.instance && RunManager.instance && GameDirector.instance && GameDirector.instance.currentState == GameDirector.gameState.Main && LevelGenerator.Instance && LevelGenerator.Instance.Generated && !SemiFunc.RunIsArena();
     internal static bool Multiplayer => GameManager.instance && GameManager.Multiplayer();
