@@ -85,7 +85,7 @@ namespace RepoTowTuner
             Vector3 request = rb.GetAccumulatedForce(Time.fixedDeltaTime) * (Time.fixedDeltaTime / rb.mass);
             var correction = TowRules.GovernorCorrection(velocity.x, velocity.z, request.x, request.z, control.SpeedLimit, Time.fixedDeltaTime);
             // Only horizontal velocity is corrected; vertical motion is left to gravity and jumps.
-            rb.AddForce(new Vector3(correction.Item1, 0f, correction.Item2), ForceMode.VelocityChange);
+            rb.AddForce(new Vector3(correction.x, 0f, correction.z), ForceMode.VelocityChange);
         }
     }
 

@@ -45,7 +45,7 @@ namespace RepoTowTuner
         /// <summary>Applies braking deceleration over dt, never going below the
         /// clamped limit's speed.</summary>
         public static float BrakeSpeed(float speed, int limit, float dt) =>
-            Math.Max((float)ClampSpeed(limit) / HudSpeedFactor, speed - 6f * Math.Max(0f, dt));
+            Math.Max(ClampSpeed(limit) / HudSpeedFactor, speed - 6f * Math.Max(0f, dt));
 
         /// <summary>Brings horizontal velocity onto the displayed limit's speed along
         /// its own direction, where the pending values are the signed change the

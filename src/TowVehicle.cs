@@ -117,7 +117,7 @@ namespace RepoTowTuner
         {
             return player && Vector3.Distance(player.transform.position, transform.TransformPoint(RearAnchor)) <= TowRules.Reach;
         }
-        public string HandleRequest(PlayerAvatar player, int operation, int value, PhysGrabCart requestedCart = null)
+        public string HandleRequest(PlayerAvatar player, int operation, int value, PhysGrabCart candidate = null)
         {
             // A player counts as working on the tow within 3 units of the rear anchor, or within 3
             // units of the attached cart's hitch eye.
@@ -169,7 +169,6 @@ namespace RepoTowTuner
             CancelHook();
             if (Vehicle.rb.velocity.magnitude > 1.5f) return "Stop even om de kar aan te koppelen.";
             var rear = transform.TransformPoint(RearAnchor);
-            var candidate = requestedCart;
             if (!candidate || !CanAttach(candidate, rear) || !TowInteractions.Aimed(player, Hitch(candidate), TowRules.AttachHostRadius, this, candidate))
                 return "Breng de haak naar het bevestigingsoog op de kar.";
             cart = candidate; cartBody = cart.GetComponent<Rigidbody>(); cartItem = cart.GetComponent<PhysGrabObject>();
