@@ -124,14 +124,14 @@ namespace RepoTowTuner
                 return;
             }
             TowVehicle driven = TowRuntime.Vehicles.FirstOrDefault(v => v && v.Driver == player);
-            TowVehicle switchPart = TowRuntime.Vehicles.FirstOrDefault(v => v && v.Active && v.Presentation.ButtonAimed(player));
+            TowVehicle switchVehicle = TowRuntime.Vehicles.FirstOrDefault(v => v && v.Active && v.Presentation.ButtonAimed(player));
             bool grabPressed = SemiFunc.InputDown(InputKey.Grab);
-            if (switchPart && (grabPressed || SemiFunc.InputDown(InputKey.Fire)))
+            if (switchVehicle && (grabPressed || SemiFunc.InputDown(InputKey.Fire)))
             {
                 // The grab is only swallowed when it would otherwise pick something up; a driver
                 // keeps normal grab.
                 if (!driven && !player.physGrabber.grabbed && grabPressed) { consumeGrabUntilRelease = true; player.physGrabber.OverrideGrabDisable(0.15f); }
-                if (switchPart.CanUseSwitch(player)) runtime.Request(switchPart, 1, switchPart.BoostEnabled ? 0 : 1, null);
+                if (switchVehicle.CanUseSwitch(player)) runtime.Request(switchVehicle, 1, switchVehicle.BoostEnabled ? 0 : 1, null);
                 return;
             }
             if (driven || player.physGrabber.grabbed || !SemiFunc.InputDown(InputKey.Grab)) return;

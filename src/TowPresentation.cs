@@ -105,9 +105,9 @@ namespace RepoTowTuner
             Primitive("Power button", PrimitiveType.Cylinder, button,
                 Vector3.zero, new Vector3(0.074f, 0.01f, 0.074f), metal).transform.localRotation = Quaternion.Euler(90f, 0f, 0f);
             lamp = Cube("Boost indicator", button, new Vector3(0f, -0.036f, -0.014f), new Vector3(0.04f, 0.008f, 0.004f), green);
-            Transform wordmark = new GameObject("Power symbol").transform;
-            wordmark.SetParent(button, false);
-            wordmark.localPosition = new Vector3(0f, 0.003f, -0.013f);
+            Transform symbol = new GameObject("Power symbol").transform;
+            symbol.SetParent(button, false);
+            symbol.localPosition = new Vector3(0f, 0.003f, -0.013f);
             // An open ring with a gap at the top, crossed by a vertical stem.
             Vector3[] arc = new Vector3[13];
             for (int i = 0; i < arc.Length; i++)
@@ -117,8 +117,8 @@ namespace RepoTowTuner
                 float angle = (40f + 280f * i / 12f) * Mathf.Deg2Rad;
                 arc[i] = new Vector3(Mathf.Sin(angle), Mathf.Cos(angle), 0f) * 0.023f;
             }
-            Stroke("Power ring", wordmark, arc, 0.004f, white);
-            Stroke("Power stem", wordmark,
+            Stroke("Power ring", symbol, arc, 0.004f, white);
+            Stroke("Power stem", symbol,
                 new[] { new Vector3(0f, 0.008f, 0f), new Vector3(0f, 0.03f, 0f) },
                 0.004f, white);
 

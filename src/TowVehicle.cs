@@ -105,11 +105,11 @@ namespace RepoTowTuner
         {
             if (player)
             {
-                bool occupiedInteriorSeat = Vehicle.seats.Any(s => s.seatedPlayer);
+                bool anySeatOccupied = Vehicle.seats.Any(s => s.seatedPlayer);
                 // The driver may always press the switch; anyone else goes through the
                 // parked-switch rule using seat occupancy, their own vehicle, speed and distance
                 // to the button.
-                return Driver == player || TowRules.MayUseParkedSwitch(occupiedInteriorSeat, ItemVehicle.GetVehicleForPlayer(player) != null, Vehicle.rb.velocity.magnitude, Vector3.Distance(player.transform.position, Presentation.ButtonPosition));
+                return Driver == player || TowRules.MayUseParkedSwitch(anySeatOccupied, ItemVehicle.GetVehicleForPlayer(player) != null, Vehicle.rb.velocity.magnitude, Vector3.Distance(player.transform.position, Presentation.ButtonPosition));
             }
             return false;
         }
